@@ -1,0 +1,11 @@
+namespace MultiWan.Core.Diff;
+
+/// <summary>
+/// Kind of difference between two snapshots.
+/// </summary>
+public enum SnapshotChangeType
+{
+    Added,
+    Removed,
+    Modified
+}

@@ -1,0 +1,13 @@
+namespace MultiWan.Core;
+
+/// <summary>
+/// Kind of network interface.
+/// </summary>
+public enum InterfaceClassification
+{
+    Unknown,
+    PhysicalCandidate,
+    Virtual,
+    Tunnel,
+    Loopback
+}

@@ -1,0 +1,13 @@
+namespace MultiWan.Core.Routing;
+
+/// <summary>
+/// A link is identified by name, GUID, LUID and index together; the connected prefixes may be null.
+/// </summary>
+public sealed record RoutingCandidateLink(string InterfaceIdentity,
+    Guid InterfaceGuid,
+    ulong InterfaceLuid,
+    uint InterfaceIndex,
+    NetworkGateway Gateway,
+    int Weight,
+    uint? Ipv4InterfaceMetric,
+    IReadOnlyList<NetworkPrefix>? ConnectedIpv4Prefixes);

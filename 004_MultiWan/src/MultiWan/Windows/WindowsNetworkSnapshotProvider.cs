@@ -1,0 +1,250 @@
+using MultiWan.Core;
+using MultiWan.Core.Abstractions;
+using MultiWan.Windows.Native;
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using AddressFamily = MultiWan.Core.AddressFamily;
+using System.Runtime.Versioning;
+using GlobalNetworkInformation = Windows.Networking.Connectivity.NetworkInformation;
+using ConnectionProfile = Windows.Networking.Connectivity.ConnectionProfile;
+using ConnectionCost = Windows.Networking.Connectivity.ConnectionCost;
+using NetworkCostType = Windows.Networking.Connectivity.NetworkCostType;
+using ManagedNetworkCostType = MultiWan.Core.NetworkCostType;
+
+namespace MultiWan.Windows;
+
+[SupportedOSPlatform("windows10.0.17763.0")]
+/// <summary>Read-only Windows inventory provider with zero route or adapter mutation.</summary>
+public sealed class WindowsNetworkSnapshotProvider : INetworkSnapshotProvider
+{
+    public NetworkSnapshot Capture()
+    {
+        IReadOnlyList<NativeInterfaceInfo> native = NativeNetworkReader.ReadInterfaces();
+        Dictionary<uint, NetworkInterface> managedInterfaces = GetManagedInterfaces();
+        IReadOnlyDictionary<Guid, (ManagedNetworkCostType Cost, bool Roaming)> costs = GetNetworkCosts();
+        // Links are sorted by interface index so that snapshots can be compared between captures.
+        // A missing managed interface yields null, and a missing cost entry yields the default
+        // tuple.
+        NetworkLink[] links = native
+            .Select(native => CreateLink(
+                native,
+                managedInterfaces.GetValueOrDefault(native.InterfaceIndex),
+                costs.GetValueOrDefault(native.InterfaceGuid)))
+            .OrderBy(link => link.InterfaceIndex)
+            .ToArray();
+
+        // Interface indexes come from the native reader. ToDictionary throws if two links share an
+        // index, so the reader must return unique indexes.
+        Dictionary<uint, uint?> ipv4Metrics = links.ToDictionary(link => link.InterfaceIndex, link => link.Ipv4Metric);
+        Dictionary<uint, uint?> ipv6Metrics = links.ToDictionary(link => link.InterfaceIndex, link => link.Ipv6Metric);
+        // Route metrics are resolved against the per-family interface metric, so IPv4 routes get
+        // the IPv4 map and IPv6 routes the IPv6 map. A route whose interface has no link maps to
+        // no metric.
+        IReadOnlyList<NetworkRoute> ipv4Routes = NativeNetworkReader.ReadRoutes(AddressFamily.InterNetwork, ipv4Metrics);
+        IReadOnlyList<NetworkRoute> ipv6Routes = NativeNetworkReader.ReadRoutes(AddressFamily.InterNetworkV6, ipv6Metrics);
+
+        List<NetworkRoute> defaultRoutes = new();
+        // IPv4 routes are ordered by prefix length, then by address text compared ordinally, so
+        // the same routing table gives the same order on every capture.
+        defaultRoutes.AddRange(ipv4Routes
+            .OrderBy(route => route.DestinationPrefix.PrefixLength)
+            .ThenBy(route => route.DestinationPrefix.Address, StringComparer.Ordinal));
+        ReadOnlyCollection<NetworkRoute> defaults = new(defaultRoutes);
+
+        List<NetworkRoute> specificRoutes = new();
+        // IPv6 routes get the same ordering as IPv4 and fill the snapshot's second route list.
+        specificRoutes.AddRange(ipv6Routes
+            .OrderBy(route => route.DestinationPrefix.PrefixLength)
+            .ThenBy(route => route.DestinationPrefix.Address, StringComparer.Ordinal));
+        ReadOnlyCollection<NetworkRoute> specifics = new(specificRoutes);
+
+        return NetworkSnapshot.Create(links, defaults, specifics);
+    }
+
+    private static NetworkLink CreateLink(
+        NativeInterfaceInfo native,
+        NetworkInterface? @managed,
+        (ManagedNetworkCostType Cost, bool Roaming) cost)
+    {
+        IPInterfaceProperties? properties = TryGetProperties(@managed);
+
+        // With no managed properties, the address, gateway and DNS lists are empty rather than
+        // null. Ordering by family, then ordinal text, keeps output deterministic.
+        NetworkAddress[] addresses = properties?.UnicastAddresses
+            .Where(address => IsSupported(address.Address))
+            .Select(address => NetworkAddress.Parse(address.Address.ToString(), address.PrefixLength))
+            .OrderBy(address => address.Family)
+            .ThenBy(address => address.Address, StringComparer.Ordinal)
+            .ToArray() ?? Array.Empty<NetworkAddress>();
+
+        NetworkGateway[] gateways = properties?.GatewayAddresses
+            .Select(gateway => gateway.Address)
+            .Where(IsSupported)
+            .Select(NetworkGateway.FromIPAddress)
+            .Distinct()
+            .OrderBy(gateway => gateway.Family)
+            .ThenBy(gateway => gateway.Address, StringComparer.Ordinal)
+            .ToArray() ?? Array.Empty<NetworkGateway>();
+
+        string[] dnsServers = properties?.DnsAddresses
+            .Where(IsSupported)
+            .Select(address => address.ToString())
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .OrderBy(address => address, StringComparer.OrdinalIgnoreCase)
+            .ToArray() ?? Array.Empty<string>();
+
+        LinkCapability capabilities = LinkCapability.None;
+        if (addresses.Any(address => address.Family == AddressFamily.InterNetwork))
+            capabilities |= LinkCapability.HasIpv4Address;
+        if (addresses.Any(address => address.Family == AddressFamily.InterNetworkV6))
+            capabilities |= LinkCapability.HasIpv6Address;
+        if (gateways.Any(gateway => gateway.Family == AddressFamily.InterNetwork))
+            capabilities |= LinkCapability.HasIpv4Gateway;
+        if (gateways.Any(gateway => gateway.Family == AddressFamily.InterNetworkV6))
+            capabilities |= LinkCapability.HasIpv6Gateway;
+        if (dnsServers.Length > 0)
+            capabilities |= LinkCapability.HasDnsConfiguration;
+        // Every link gets exactly one of PhysicalAdapter or VirtualOrTunneledAdapter.
+        if (native.HardwareInterface)
+            capabilities |= LinkCapability.PhysicalAdapter;
+        else
+            capabilities |= LinkCapability.VirtualOrTunneledAdapter;
+        // The status must match the exact native enum name. Any other text, including a different
+        // case, leaves OperationalStatusUp unset.
+        if (string.Equals(native.OperationalStatus, "IfOperStatusUp", StringComparison.Ordinal))
+            capabilities |= LinkCapability.OperationalStatusUp;
+
+        string technology = @managed is null
+            ? $"IANA-{native.Type}; tunnel={native.TunnelType}"
+            : $"{@managed.NetworkInterfaceType} (IANA-{native.Type}; tunnel={native.TunnelType})";
+
+        var link = new NetworkLink(
+            native.InterfaceGuid,
+            native.Luid,
+            native.InterfaceIndex,
+            string.IsNullOrWhiteSpace(native.Alias) ? @managed?.Name ?? string.Empty : native.Alias,
+            string.IsNullOrWhiteSpace(native.Description) ? @managed?.Description ?? string.Empty : native.Description,
+            technology,
+            native.OperationalStatus,
+            native.HardwareInterface,
+            capabilities,
+            addresses,
+            gateways,
+            dnsServers,
+            native.Ipv4Metric,
+            native.Ipv6Metric,
+            native.Mtu,
+            native.TransmitLinkSpeedBitsPerSecond,
+            native.ReceiveLinkSpeedBitsPerSecond,
+            native.TrafficCounters,
+            InterfaceClassification.Unknown,
+            properties?.DnsSuffix ?? string.Empty,
+            cost.Cost,
+            cost.Roaming);
+
+        // Classify once the adapter metadata has been filled in.
+        return link with { Classification = InterfaceClassifier.Classify(link) };
+    }
+
+    /// <summary>
+    /// Maps native interface indexes to managed adapters. An adapter is keyed by both its IPv4
+    /// index and its IPv6 index, so a lookup by either index finds it.
+    /// </summary>
+    private static Dictionary<uint, NetworkInterface> GetManagedInterfaces()
+    {
+        var result = new Dictionary<uint, NetworkInterface>();
+        foreach (NetworkInterface networkInterface in NetworkInterface.GetAllNetworkInterfaces())
+        {
+            IPInterfaceProperties? properties = TryGetProperties(networkInterface);
+            TryAddIndex(properties, networkInterface, AddressFamily.InterNetwork, result);
+            TryAddIndex(properties, networkInterface, AddressFamily.InterNetworkV6, result);
+        }
+
+        return result;
+    }
+
+    private static void TryAddIndex(
+        IPInterfaceProperties? properties,
+        NetworkInterface networkInterface,
+        AddressFamily family,
+        IDictionary<uint, NetworkInterface> result)
+    {
+        try
+        {
+            // An index of zero means "no index for this family" and is skipped, so an interface
+            // without that family's properties is never keyed under index 0.
+            int index = family == AddressFamily.InterNetwork
+                ? properties?.GetIPv4Properties()?.Index ?? 0
+                : properties?.GetIPv6Properties()?.Index ?? 0;
+            if (index > 0)
+                result.TryAdd(checked((uint)index), networkInterface);
+        }
+        catch (NetworkInformationException)
+        {
+            // The native reader remains authoritative; if managed metadata is
+            // unavailable for a family/interface, do not fabricate support.
+        }
+    }
+
+    /// <summary>
+    /// Returns null when the interface is null or its properties cannot be read. Callers then treat
+    /// the adapter as having no addresses.
+    /// </summary>
+    private static IPInterfaceProperties? TryGetProperties(NetworkInterface? networkInterface)
+    {
+        try
+        {
+            return networkInterface?.GetIPProperties();
+        }
+        catch (NetworkInformationException)
+        {
+            return null;
+        }
+    }
+
+    private static bool IsSupported(IPAddress address) =>
+        address.AddressFamily is System.Net.Sockets.AddressFamily.InterNetwork or System.Net.Sockets.AddressFamily.InterNetworkV6;
+
+    /// <summary>
+    /// Keyed by adapter GUID. When several profiles share an adapter, the last one enumerated wins.
+    /// </summary>
+    private static Dictionary<Guid, (ManagedNetworkCostType Cost, bool Roaming)> GetNetworkCosts()
+    {
+        // WinRT look-ups are advisory. Failure never changes native identity.
+        var result = new Dictionary<Guid, (ManagedNetworkCostType, bool)>();
+        try
+        {
+            foreach (ConnectionProfile profile in GlobalNetworkInformation.GetConnectionProfiles())
+            {
+                Guid? id = profile.NetworkAdapter?.NetworkAdapterId;
+                if (id is null) continue;
+                ConnectionCost connectionCost = profile.GetConnectionCost();
+                ManagedNetworkCostType cost = MapNetworkCost(connectionCost.NetworkCostType);
+                result[id.Value] = (cost, connectionCost.Roaming);
+            }
+        }
+        catch (Exception exception) when (exception is System.Runtime.InteropServices.COMException or InvalidOperationException)
+        {
+            // If WinRT is unavailable, costs degrade to Unknown while the
+            // native inventory is still returned.
+        }
+
+        return result;
+    }
+
+    /// <summary>
+    /// Any cost type other than Fixed, Variable or Unrestricted, including Unknown, maps to
+    /// Unknown.
+    /// </summary>
+    public static ManagedNetworkCostType MapNetworkCost(global::Windows.Networking.Connectivity.NetworkCostType cost) => cost switch
+    {
+        NetworkCostType.Fixed => ManagedNetworkCostType.Fixed,
+        NetworkCostType.Variable => ManagedNetworkCostType.Variable,
+        NetworkCostType.Unrestricted => ManagedNetworkCostType.Unrestricted,
+        _ => ManagedNetworkCostType.Unknown
+    };
+}

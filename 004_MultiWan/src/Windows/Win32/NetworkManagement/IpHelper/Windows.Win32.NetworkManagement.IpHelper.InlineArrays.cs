@@ -1,0 +1,19 @@
+namespace Windows.Win32.NetworkManagement.IpHelper
+{
+    using global::System;
+    /// <inheritdoc cref="MIB_IF_ROW2"/>
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.321+b0f1e799e6.RR")]
+    [global::System.Runtime.CompilerServices.InlineArray(257)]
+    internal partial struct __char_257
+    {
+        public char _0;
+    }
+
+    /// <inheritdoc cref="MIB_IF_ROW2"/>
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.321+b0f1e799e6.RR")]
+    [global::System.Runtime.CompilerServices.InlineArray(32)]
+    internal partial struct __byte_32
+    {
+        public byte _0;
+    }
+}
