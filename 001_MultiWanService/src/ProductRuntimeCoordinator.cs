@@ -32,7 +32,7 @@ public sealed class ProductRuntimeCoordinator : IDisposable
     /// Placeholder safety result until the first evaluation, reporting IPv6 unavailable and no VPN
     /// block so status can be built before any snapshot exists.
     /// </summary>
-    private NetworkSafetyResult _safety = new(Ipv6ProductStatus.Unavailable, false, "Windows-managed", []);
+    private NetworkSafetyResult _safety = new(Ipv6ProductStatus.NotApplicable, false, "Windows-managed", []);
     private DateTimeOffset? _lastNetworkEvaluationUtc;
 
     public ProductRuntimeCoordinator(IProductRoutingOperations routing, IReachabilityStatusProvider? reachability = null)
@@ -121,7 +121,7 @@ public sealed class ProductRuntimeCoordinator : IDisposable
             if (_safety.IsBlocked)
             {
                 throw new InvalidOperationException(
-                    _safety.Findings.First(finding => finding.Severity == SafetySeverity.Safety).Message);
+                    _safety.Findings.First(finding => finding.Severity == SafetySeverity.Critical).Message);
             }
 
             // Health compares against the previous snapshot, which is still the one before this
@@ -155,7 +155,7 @@ public sealed class ProductRuntimeCoordinator : IDisposable
 
             // Moves to Activating before the routing call, so the catch block below can tell that
             // a later failure happened mid-activation.
-            _stateMachine.Fire(RuntimeTrigger.EnableRequested, "Enable requested through versioned service contract.");
+            _stateMachine.Fire(RuntimeTrigger.Activate, "Enable requested through versioned service contract.");
             var activation = await _routing.EnableAsync(selections, cancellationToken).ConfigureAwait(false);
             if (!activation.Succeeded)
             {
@@ -163,10 +163,10 @@ public sealed class ProductRuntimeCoordinator : IDisposable
                 // Rollback or recovery states mean owned routes may remain in place, so they need
                 // recovery; any other failure is treated as a plain verification failure.
                 _stateMachine.Fire(
-                    activation.State is RouteTransactionState.RollbackRequired
-                        or RouteTransactionState.RecoveryRequired
+                    activation.State is RouteTransactionState.Failed
+                        or RouteTransactionState.RollingBack
                             ? RuntimeTrigger.RecoveryRequired
-                            : RuntimeTrigger.VerificationFailed,
+                            : RuntimeTrigger.Fail,
                     _lastError);
                 throw new InvalidOperationException(_lastError);
             }
@@ -181,8 +181,8 @@ public sealed class ProductRuntimeCoordinator : IDisposable
                 selections.Any(selection =>
                     _health.Single(health => health.InterfaceIdentity == selection.Link.Identity).State
                         == LinkHealthState.Degraded)
-                    ? RuntimeTrigger.ActiveWithDegradedLink
-                    : RuntimeTrigger.VerificationSucceeded,
+                    ? RuntimeTrigger.ActivationDegraded
+                    : RuntimeTrigger.ActivationSucceeded,
                 "Routing transaction applied and verified.");
             _previousSnapshot = snapshot;
             return new EnableResponse(true, await BuildStatusLockedAsync(cancellationToken).ConfigureAwait(false));
@@ -192,7 +192,7 @@ public sealed class ProductRuntimeCoordinator : IDisposable
             _lastError = exception.Message;
             if (_stateMachine.State == ProductRuntimeState.Activating)
             {
-                _stateMachine.Fire(RuntimeTrigger.VerificationFailed, exception.Message);
+                _stateMachine.Fire(RuntimeTrigger.Fail, exception.Message);
             }
             throw;
         }
@@ -212,7 +212,7 @@ public sealed class ProductRuntimeCoordinator : IDisposable
             // behind; only Active or Degraded have a DisableRequested transition to fire.
             if (_stateMachine.State is ProductRuntimeState.Active or ProductRuntimeState.Degraded)
             {
-                _stateMachine.Fire(RuntimeTrigger.DisableRequested, request.Reason);
+                _stateMachine.Fire(RuntimeTrigger.Deactivate, request.Reason);
             }
 
             var result = await _routing.DisableAsync(cancellationToken).ConfigureAwait(false);
@@ -228,9 +228,9 @@ public sealed class ProductRuntimeCoordinator : IDisposable
 
             // Only fires the success transition if this call entered Disabling; disabling from
             // Inactive just reports success.
-            if (_stateMachine.State == ProductRuntimeState.Disabling)
+            if (_stateMachine.State == ProductRuntimeState.Deactivating)
             {
-                _stateMachine.Fire(RuntimeTrigger.DisableSucceeded, result.Message);
+                _stateMachine.Fire(RuntimeTrigger.DeactivationSucceeded, result.Message);
             }
 
             _selectedLinks = [];
@@ -259,7 +259,7 @@ public sealed class ProductRuntimeCoordinator : IDisposable
                     RuntimeTrigger.RecoveryRequired,
                     "Recovery reconciles unfinished route transactions.");
             }
-            _stateMachine.Fire(RuntimeTrigger.RecoveryStarted, request.Reason);
+            _stateMachine.Fire(RuntimeTrigger.Recover, request.Reason);
             var results = await _routing.RecoverAsync(cancellationToken).ConfigureAwait(false);
             // All returns true for an empty result list, so having nothing to recover counts as
             // success.
@@ -304,16 +304,16 @@ public sealed class ProductRuntimeCoordinator : IDisposable
                 if (_stateMachine.State is ProductRuntimeState.Active or ProductRuntimeState.Degraded)
                 {
                     _stateMachine.Fire(
-                        RuntimeTrigger.DisableRequested,
+                        RuntimeTrigger.Deactivate,
                         "Controlled service stop requested exact owned-route rollback.");
                 }
 
                 var disabled = await _routing.DisableAsync(cancellationToken).ConfigureAwait(false);
                 if (disabled.Succeeded)
                 {
-                    if (_stateMachine.State == ProductRuntimeState.Disabling)
+                    if (_stateMachine.State == ProductRuntimeState.Deactivating)
                     {
-                        _stateMachine.Fire(RuntimeTrigger.DisableSucceeded, disabled.Message);
+                        _stateMachine.Fire(RuntimeTrigger.DeactivationSucceeded, disabled.Message);
                     }
 
                     _selectedLinks = [];
@@ -339,7 +339,7 @@ public sealed class ProductRuntimeCoordinator : IDisposable
                 // RecoveryStarted and RecoverySucceeded are fired only after recovery has already
                 // succeeded, so a failure here leaves the state at RecoveryRequired.
                 _stateMachine.Fire(
-                    RuntimeTrigger.RecoveryStarted,
+                    RuntimeTrigger.Recover,
                     "Controlled stop is reconciling unfinished owned-route state.");
                 _stateMachine.Fire(
                     RuntimeTrigger.RecoverySucceeded,
@@ -388,13 +388,13 @@ public sealed class ProductRuntimeCoordinator : IDisposable
                 // Journal drift, an active safety conflict or a blocked safety result triggers
                 // immediate rollback instead of replanning routes.
                 if (integrity.State is MultiWanActivityState.Degraded
-                    or MultiWanActivityState.InterfaceIdentityChanged
+                    or MultiWanActivityState.Conflict
                     or MultiWanActivityState.RecoveryRequired
                     || conflict is not null
                     || _safety.IsBlocked)
                 {
                     var safetyFinding = _safety.Findings
-                        .FirstOrDefault(finding => finding.Severity == SafetySeverity.Safety);
+                        .FirstOrDefault(finding => finding.Severity == SafetySeverity.Critical);
                     // Reason precedence is the active conflict first, then the safety finding,
                     // then generic integrity failure.
                     _reasonCode = conflict?.Code ?? safetyFinding?.Code ?? "activeIntegrityFailed";
@@ -403,14 +403,14 @@ public sealed class ProductRuntimeCoordinator : IDisposable
                     // is only fired from Active or Degraded.
                     if (_stateMachine.State == ProductRuntimeState.Active)
                     {
-                        _stateMachine.Fire(RuntimeTrigger.LinkDegradationDetected, integrity.Message);
+                        _stateMachine.Fire(RuntimeTrigger.HealthDegraded, integrity.Message);
                     }
 
-                    _stateMachine.Fire(RuntimeTrigger.DisableRequested, "Fail-safe rollback after owned-route or interface integrity drift.");
+                    _stateMachine.Fire(RuntimeTrigger.Deactivate, "Fail-safe rollback after owned-route or interface integrity drift.");
                     var rollback = await _routing.DisableAsync(cancellationToken).ConfigureAwait(false);
                     if (rollback.Succeeded)
                     {
-                        _stateMachine.Fire(RuntimeTrigger.DisableSucceeded, rollback.Message);
+                        _stateMachine.Fire(RuntimeTrigger.DeactivationSucceeded, rollback.Message);
                         _selectedLinks = [];
                         _lastError = null;
                     }
@@ -429,23 +429,23 @@ public sealed class ProductRuntimeCoordinator : IDisposable
                 // missing link, so the owned routes are rolled back and normal Windows routing
                 // takes over.
                 if (selectedHealth.Any(health =>
-                    health.State is LinkHealthState.Absent or LinkHealthState.PolicyExcluded))
+                    health.State is LinkHealthState.Unavailable))
                 {
                     if (_stateMachine.State == ProductRuntimeState.Active)
                     {
                         _stateMachine.Fire(
-                            RuntimeTrigger.LinkDegradationDetected,
+                            RuntimeTrigger.HealthDegraded,
                             "A selected link became unavailable; starting fail-safe disable.");
                     }
 
                     _stateMachine.Fire(
-                        RuntimeTrigger.DisableRequested,
+                        RuntimeTrigger.Deactivate,
                         "Fail-safe rollback prevents stale prefix routes after link loss.");
                     var lossRollback = await _routing.DisableAsync(cancellationToken).ConfigureAwait(false);
                     if (lossRollback.Succeeded)
                     {
                         _stateMachine.Fire(
-                            RuntimeTrigger.DisableSucceeded,
+                            RuntimeTrigger.DeactivationSucceeded,
                             "Owned routes removed after link loss; normal Windows routing remains.");
                         _selectedLinks = [];
                         _lastError = null;
@@ -465,7 +465,7 @@ public sealed class ProductRuntimeCoordinator : IDisposable
                 {
                     _reasonCode = "selectedLinkDegraded";
                     _message = "A selected link is degraded; active routes were not replanned.";
-                    _stateMachine.Fire(RuntimeTrigger.LinkDegradationDetected, _message);
+                    _stateMachine.Fire(RuntimeTrigger.HealthDegraded, _message);
                     return;
                 }
             }
@@ -481,7 +481,7 @@ public sealed class ProductRuntimeCoordinator : IDisposable
                 {
                     _reasonCode = "selectedLinksRecovered";
                     _message = "All selected links are Ready and owned routes remain verified.";
-                    _stateMachine.Fire(RuntimeTrigger.SelectedLinksRecovered, _message);
+                    _stateMachine.Fire(RuntimeTrigger.HealthRecovered, _message);
                 }
             }
         }
@@ -529,7 +529,7 @@ public sealed class ProductRuntimeCoordinator : IDisposable
         {
             _reasonCode = "selectedLinkDegraded";
             _message = "A selected link is degraded; active routes were not replanned.";
-            _stateMachine.Fire(RuntimeTrigger.LinkDegradationDetected, _message);
+            _stateMachine.Fire(RuntimeTrigger.HealthDegraded, _message);
             return;
         }
 
@@ -553,7 +553,7 @@ public sealed class ProductRuntimeCoordinator : IDisposable
 
         _reasonCode = "selectedLinksRecovered";
         _message = "All selected links are Ready and owned routes remain verified.";
-        _stateMachine.Fire(RuntimeTrigger.SelectedLinksRecovered, _message);
+        _stateMachine.Fire(RuntimeTrigger.HealthRecovered, _message);
     }
 
     /// <summary>
@@ -574,7 +574,7 @@ public sealed class ProductRuntimeCoordinator : IDisposable
         {
             MultiWanActivityState.Active => ProductRuntimeState.Active,
             MultiWanActivityState.Degraded => ProductRuntimeState.Degraded,
-            MultiWanActivityState.InterfaceIdentityChanged
+            MultiWanActivityState.Conflict
                 or MultiWanActivityState.RecoveryRequired => ProductRuntimeState.RecoveryRequired,
             _ => ProductRuntimeState.Inactive,
         };
@@ -634,9 +634,9 @@ public sealed class ProductRuntimeCoordinator : IDisposable
     private void ClearResolvedCurrentError(MultiWanStatus routingStatus)
     {
         var recoveryIsPending = _stateMachine.State is
-            ProductRuntimeState.RecoveryRequired or ProductRuntimeState.Recovering;
+            ProductRuntimeState.RecoveryRequired or ProductRuntimeState.Deactivating;
         var journalIsUnverified = routingStatus.State is
-            MultiWanActivityState.InterfaceIdentityChanged or MultiWanActivityState.RecoveryRequired;
+            MultiWanActivityState.Conflict or MultiWanActivityState.RecoveryRequired;
         if (!recoveryIsPending && !journalIsUnverified && !_safety.IsBlocked)
         {
             _lastError = null;

@@ -7,7 +7,7 @@ public static class AddressFamilyExtensions
     /// <summary>
     /// Converts to the project's own AddressFamily; families other than IPv4 and IPv6 throw.
     /// </summary>
-    public static AddressFamily FromIPAddress(System.Net.IPAddress address)
+    public static AddressFamily FromIPAddress(this System.Net.IPAddress address)
         => address.AddressFamily switch
         {
             System.Net.Sockets.AddressFamily.InterNetwork => AddressFamily.IPv4,

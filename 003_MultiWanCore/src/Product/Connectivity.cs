@@ -1,5 +1,3 @@
-using MultiWan.Core.Domain;
-
 namespace MultiWan.Core.Product;
 
 public sealed record ConnectionObservation(string LocalAddress, string RemoteAddress);

@@ -48,7 +48,7 @@ public static class NetworkSafetyEvaluator
         var ipv6DefaultRoutes = snapshot.Routes.IPv6.Where(route => route.DestinationPrefix.PrefixLength == 0).ToArray();
         var ipv6TunnelDefaultRoute = ipv6DefaultRoutes.Any(route => snapshot.Interfaces.Any(link =>
             link.InterfaceIndex == route.InterfaceIndex
-            && link.Classification is InterfaceClassification.OpenVpn or InterfaceClassification.WireGuard));
+            && link.Classification is InterfaceClassification.Tunnel));
         // The tunnel default route takes precedence, so the informational IPv6 finding is never
         // added alongside it.
         if (ipv6TunnelDefaultRoute)
@@ -97,7 +97,7 @@ public static class NetworkSafetyEvaluator
         }
 
         var tunnelDnsBypassRisk = snapshot.Interfaces.Any(link =>
-            link.Classification is InterfaceClassification.OpenVpn or InterfaceClassification.WireGuard
+            link.Classification is InterfaceClassification.Tunnel
             && link.Capabilities.HasFlag(LinkCapability.Operational)
             && link.DnsServers.Count > 0);
         // A tunnel that supplies DNS is only critical when a conflicting default route also exists
@@ -112,10 +112,10 @@ public static class NetworkSafetyEvaluator
         }
 
         var status = ipv6TunnelDefaultRoute
-            ? Ipv6ProductStatus.UnsafeTunnelObserved
+            ? Ipv6ProductStatus.Blocked
             : tunnelIpv6 || ipv6DefaultRoutes.Length > 0
                 ? Ipv6ProductStatus.SafetyOnly
-                : Ipv6ProductStatus.NotEnabled;
+                : Ipv6ProductStatus.NotApplicable;
         // The flag is also set by the IPv4 def1 conflict, not only by the IPv6 tunnel route.
         var ipv6Default = ipv6TunnelDefaultRoute || ipv4Def1TunnelConflict;
         return new NetworkSafetyResult(

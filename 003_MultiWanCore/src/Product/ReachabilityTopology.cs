@@ -83,8 +83,8 @@ public static class ReachabilityTopology
     {
         return snapshot.Interfaces
             .Where(link =>
-                link.Classification is InterfaceClassification.VirtualTunnel
-                    or InterfaceClassification.VirtualSystem ||
+                link.Classification is InterfaceClassification.Tunnel
+                    or InterfaceClassification.Virtual ||
                 link.Capabilities.HasFlag(LinkCapability.VirtualOrTunnel))
             .Select(link => $"{link.Identity}|{link.InterfaceIndex}|{link.OperationalStatus}")
             .OrderBy(value => value, StringComparer.Ordinal)

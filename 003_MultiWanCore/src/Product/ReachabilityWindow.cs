@@ -21,14 +21,14 @@ public static class ReachabilityWindow
         {
             return new LinkReachabilitySummary(
                 ReachabilityState.NotChecked,
-                LossPercent: null,
-                AverageLatencyMilliseconds: null,
+                SmoothedLatencyMilliseconds: null,
+                PacketLossPercent: null,
                 LastSuccessUtc: null,
                 SampleCount: 0);
         }
 
         ReachabilitySample[] answered = orderedSamples
-            .Where(sample => sample.Reachable)
+            .Where(sample => sample.Succeeded)
             .ToArray();
         // Example: 6 samples with 4 answered gives 100 * 2 / 6 ≈ 33.3 percent loss.
         double lossPercent = 100.0 * (orderedSamples.Length - answered.Length) / orderedSamples.Length;
@@ -42,8 +42,8 @@ public static class ReachabilityWindow
         ReachabilityState state = answered.Length > 0
             ? ReachabilityState.Reachable
             : orderedSamples.Length >= 3
-                ? ReachabilityState.UnreachableDegraded
-                : ReachabilityState.Probing;
+                ? ReachabilityState.Unreachable
+                : ReachabilityState.NotChecked;
 
         return new LinkReachabilitySummary(
             state,

@@ -39,7 +39,7 @@ public sealed class RuntimeStateMachine
             LastTransition = new RuntimeTransition(
                 State,
                 state,
-                RuntimeTrigger.Initialize,
+                RuntimeTrigger.Synchronize,
                 reason,
                 timestampUtc ?? DateTimeOffset.UtcNow);
             State = state;

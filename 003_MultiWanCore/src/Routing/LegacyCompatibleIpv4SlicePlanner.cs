@@ -1,19 +1,5 @@
-using MultiWan.Core.Snapshots;
-using MultiWan.Core.Ipv4;
-using MultiWan.Core.Load;
 
 namespace MultiWan.Core.Routing;
-
-/// <summary>Selected physical link and verified IPv4 gateway used by the stateless IPv4 planner.</summary>
-public sealed record RoutingCandidateLink(
-    string InterfaceIdentity,
-    Guid InterfaceGuid,
-    ulong InterfaceLuid,
-    uint InterfaceIndex,
-    NetworkGateway Gateway,
-    int Weight,
-    uint? InterfaceMetric,
-    IReadOnlyList<NetworkPrefix> ConnectedIpv4Prefixes);
 
 /// <summary>
 /// Stateless IPv4 destination planner that splits the distributable IPv4
@@ -58,7 +44,7 @@ public sealed class LegacyCompatibleIpv4SlicePlanner : IRoutePlanner
         // itself; two links with equal identities are never compared here but are already caught
         // as duplicates.
         foreach (var left in valid)
-        foreach (var right in valid.Where(link => string.CompareOrdinal(left.InterfaceIdentity, right.InterfaceIdentity) < 0))
+        foreach (var right in valid.Where(link => string.CompareOrdinal(left.InterfaceIdentity, link.InterfaceIdentity) < 0))
             if (left.ConnectedIpv4Prefixes.Any(a => right.ConnectedIpv4Prefixes.Any(b => Ipv4PrefixMath.Overlaps(a, b))))
                 findings.Add(Critical("OverlappingCandidateSubnets",
                     $"Candidates '{left.InterfaceIdentity}' and '{right.InterfaceIdentity}' have overlapping IPv4 subnets."));

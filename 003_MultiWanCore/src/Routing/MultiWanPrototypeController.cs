@@ -219,7 +219,7 @@ public sealed class MultiWanPrototypeController
             NetworkLink? link = current.Interfaces.FirstOrDefault(candidate => string.Equals(candidate.Identity, identity, StringComparison.Ordinal));
             deltas.TryGetValue(identity, out InterfaceTrafficDelta? delta);
             return new MultiWanLinkRuntimeStatus(identity, link?.FriendlyName ?? "Unavailable interface", link?.InterfaceIndex ?? 0,
-                link?.Capabilities.HasFlag(LinkCapability.Operational) == true, Rate(delta?.BytesReceived, seconds), Rate(delta?.BytesSent, seconds));
+                link?.Capabilities.HasFlag(LinkCapability.Operational) == true, Rate(delta?.BytesReceived.Value, seconds), Rate(delta?.BytesSent.Value, seconds));
         }));
 
         return new ReadOnlyCollection<MultiWanLinkRuntimeStatus>(statuses);

@@ -12,8 +12,8 @@ public static class RouteOwnershipMatcher
     public static bool IsWindowsRouteKeyMatch(NetworkRoute route, PlannedRoute planned)
     {
         if (route.Family != planned.AddressFamily
-            || !string.Equals(route.DestinationPrefix, planned.DestinationPrefix, StringComparison.Ordinal)
-            || !string.Equals(route.NextHop, planned.NextHop, StringComparison.Ordinal))
+            || route.DestinationPrefix != planned.DestinationPrefix
+            || route.NextHop != planned.NextHop)
         {
             return false;
         }
@@ -31,8 +31,8 @@ public static class RouteOwnershipMatcher
     public static bool IsWindowsRouteKeyMatch(NetworkRoute route, RouteOwnershipRecord ownership)
     {
         if (route.Family != ownership.AddressFamily
-            || !string.Equals(route.DestinationPrefix, ownership.DestinationPrefix, StringComparison.Ordinal)
-            || !string.Equals(route.NextHop, ownership.NextHop, StringComparison.Ordinal))
+            || route.DestinationPrefix != ownership.DestinationPrefix
+            || route.NextHop != ownership.NextHop)
         {
             return false;
         }
@@ -62,7 +62,7 @@ public static class RouteOwnershipMatcher
     {
         // A record with no apply evidence never proves ownership, even when every key field and
         // the metric agree.
-        if (ownership.Evidence == RouteApplyEvidence.None
+        if (ownership.Evidence == RouteOwnershipEvidence.CreateIntent
             || !IsWindowsRouteKeyMatch(route, ownership)
             || route.Metric.Route != ownership.RouteMetric)
         {

@@ -3,25 +3,6 @@ using System.Text.Json.Serialization;
 namespace MultiWan.Core.Routing;
 
 /// <summary>
-/// Evidence level for an application-created route.
-/// </summary>
-public enum RouteOwnershipEvidence
-{
-    /// <summary>
-    /// The plan intent was staged before an immutable create API call.
-    /// </summary>
-    CreateIntent,
-    /// <summary>
-    /// The route-create API reported success.
-    /// </summary>
-    CreateApiConfirmed,
-    /// <summary>
-    /// A full Windows route query observed the exact created route.
-    /// </summary>
-    ObservedAfterCreate
-}
-
-/// <summary>
 /// Persisted identity of one platform route created by an application transaction.
 /// </summary>
 public sealed record RouteOwnershipRecord(

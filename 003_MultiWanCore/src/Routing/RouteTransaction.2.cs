@@ -7,7 +7,7 @@ public sealed record RouteRemovalResult(
     RouteOwnershipRecord Ownership,
     bool Removed,
     bool AlreadyAbsent,
-    string? Error);
+    string? Error = null);
 
 /// <summary>
 /// TransactionId and State are nullable so a result can exist without any transaction.

@@ -64,7 +64,7 @@ public sealed class RouteTransactionManager : IRouteTransactionManager
             transactionId,
             plan.PlanId,
             createdUtc,
-            RouteTransactionState.Preparing,
+            RouteTransactionState.Prepared,
             [.. preflight.RoutesToAdd.Select(route => route with { TransactionId = transactionId })],
             []);
 
@@ -392,7 +392,7 @@ public sealed class RouteTransactionManager : IRouteTransactionManager
             // A record with only API-request evidence was journaled before the create call
             // returned. A route with the same key could therefore belong to someone else, so it is
             // reported as a critical conflict and never deleted.
-            if (ownership.Evidence == OwnershipEvidence.ApiRequestedOnly)
+            if (ownership.Evidence == RouteOwnershipEvidence.CreateIntent)
             {
                 var candidate = snapshot.Routes.IPv4.FirstOrDefault(route => RouteOwnershipMatcher.IsWindowsRouteKeyMatch(route, ownership));
                 if (candidate is null)
@@ -405,7 +405,7 @@ public sealed class RouteTransactionManager : IRouteTransactionManager
                     "AmbiguousPendingRoute",
                     RouteConflictSeverity.Critical,
                     $"Create intent for {ownership.DestinationPrefix} has no durable API-success evidence; the matching route was not deleted.",
-                    ObservedRoute: candidate));
+                    ExistingRoute: candidate));
                 removals.Add(new RouteRemovalResult(ownership, false, false, "Manual ownership decision required."));
                 continue;
             }
@@ -422,7 +422,7 @@ public sealed class RouteTransactionManager : IRouteTransactionManager
                         "OwnedRouteChanged",
                         RouteConflictSeverity.Critical,
                         $"Route {ownership.DestinationPrefix} no longer matches its ownership record and was not deleted.",
-                        ObservedRoute: conflicting));
+                        ExistingRoute: conflicting));
                     removals.Add(new RouteRemovalResult(ownership, false, false, "Current route differs from ownership record."));
                 }
                 else
@@ -454,7 +454,7 @@ public sealed class RouteTransactionManager : IRouteTransactionManager
                     "RoutePresentAfterDelete",
                     RouteConflictSeverity.Critical,
                     $"Windows route key {ownership.WindowsRouteKey} is still present or was replaced after deletion.",
-                    ObservedRoute: stillExact));
+                    ExistingRoute: stillExact));
                 removals.Add(new RouteRemovalResult(ownership, false, false, "Route key remained or reappeared after native deletion."));
             }
             else

@@ -99,24 +99,24 @@ public sealed class WindowsNetworkSnapshotProvider : INetworkSnapshotProvider
 
         LinkCapability capabilities = LinkCapability.None;
         if (addresses.Any(address => address.Family == AddressFamily.InterNetwork))
-            capabilities |= LinkCapability.HasIpv4Address;
+            capabilities |= LinkCapability.IPv4;
         if (addresses.Any(address => address.Family == AddressFamily.InterNetworkV6))
-            capabilities |= LinkCapability.HasIpv6Address;
+            capabilities |= LinkCapability.IPv6;
         if (gateways.Any(gateway => gateway.Family == AddressFamily.InterNetwork))
-            capabilities |= LinkCapability.HasIpv4Gateway;
+            capabilities |= LinkCapability.IPv4Gateway;
         if (gateways.Any(gateway => gateway.Family == AddressFamily.InterNetworkV6))
-            capabilities |= LinkCapability.HasIpv6Gateway;
+            capabilities |= LinkCapability.IPv6Gateway;
         if (dnsServers.Length > 0)
-            capabilities |= LinkCapability.HasDnsConfiguration;
+            capabilities |= LinkCapability.Dns;
         // Every link gets exactly one of PhysicalAdapter or VirtualOrTunneledAdapter.
         if (native.HardwareInterface)
-            capabilities |= LinkCapability.PhysicalAdapter;
+            capabilities |= LinkCapability.HardwareInterface;
         else
-            capabilities |= LinkCapability.VirtualOrTunneledAdapter;
+            capabilities |= LinkCapability.VirtualOrTunnel;
         // The status must match the exact native enum name. Any other text, including a different
         // case, leaves OperationalStatusUp unset.
         if (string.Equals(native.OperationalStatus, "IfOperStatusUp", StringComparison.Ordinal))
-            capabilities |= LinkCapability.OperationalStatusUp;
+            capabilities |= LinkCapability.Operational;
 
         string technology = @managed is null
             ? $"IANA-{native.Type}; tunnel={native.TunnelType}"

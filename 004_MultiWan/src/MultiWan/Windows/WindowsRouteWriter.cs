@@ -48,7 +48,7 @@ public sealed class WindowsRouteWriter : IWindowsRouteWriter, IRouteMutationExec
                 "WindowsRouteWriter supports IPv4 mutation only."));
         }
 
-        if (ownership.Evidence == RouteOwnershipEvidence.None)
+        if (ownership.Evidence == RouteOwnershipEvidence.CreateIntent)
         {
             return Task.FromResult(RouteWriteResult.Failure(
                 "Deletion is forbidden without durable Create API success evidence."));

@@ -100,7 +100,7 @@ internal static partial class NativeNetworkReader
                         new RouteMetric(row.Metric, interfaceMetric),
                         protocol: row.Protocol.ToString(),
                         origin: row.Origin.ToString(),
-                        appliedAtBoot: null));
+                        isPersistent: null));
                 }
 
                 return results;
