@@ -46,15 +46,15 @@ internal static class RouteTransactionValidator
     {
         if (previous.TransactionId != next.TransactionId || previous.PlanId != next.PlanId || previous.CreatedUtc != next.CreatedUtc)
             throw new InvalidDataException("Immutable transaction identity fields changed.");
-        // Allowed moves: Prepared to Applying or RollingBack, Applying to Active or Failed, Active
-        // or Failed to RollingBack, RollingBack to RolledBack or Recovered. RolledBack and
-        // Recovered have no way out.
+        // Allowed moves: Prepared to Applying or RollingBack, Applying to Active, Failed or
+        // RollingBack, Active or Failed to RollingBack, RollingBack to RolledBack, Recovered or
+        // Failed. RolledBack and Recovered have no way out.
         bool legal = previous.State == next.State ||
             previous.State == RouteTransactionState.Prepared && next.State is RouteTransactionState.Applying or RouteTransactionState.RollingBack ||
-            previous.State == RouteTransactionState.Applying && next.State is RouteTransactionState.Active or RouteTransactionState.Failed ||
+            previous.State == RouteTransactionState.Applying && next.State is RouteTransactionState.Active or RouteTransactionState.Failed or RouteTransactionState.RollingBack ||
             previous.State == RouteTransactionState.Active && next.State == RouteTransactionState.RollingBack ||
             previous.State == RouteTransactionState.Failed && next.State == RouteTransactionState.RollingBack ||
-            previous.State == RouteTransactionState.RollingBack && next.State is RouteTransactionState.RolledBack or RouteTransactionState.Recovered;
+            previous.State == RouteTransactionState.RollingBack && next.State is RouteTransactionState.RolledBack or RouteTransactionState.Recovered or RouteTransactionState.Failed;
         if (!legal) throw new InvalidDataException(
             $"Illegal route transaction transition {previous.State} -> {next.State}.");
     }
