@@ -44,8 +44,8 @@ public sealed class WindowsNetworkSnapshotProvider : INetworkSnapshotProvider
         // Route metrics are resolved against the per-family interface metric, so IPv4 routes get
         // the IPv4 map and IPv6 routes the IPv6 map. A route whose interface has no link maps to
         // no metric.
-        IReadOnlyList<NetworkRoute> ipv4Routes = NativeNetworkReader.ReadRoutes(AddressFamily.InterNetwork, ipv4Metrics);
-        IReadOnlyList<NetworkRoute> ipv6Routes = NativeNetworkReader.ReadRoutes(AddressFamily.InterNetworkV6, ipv6Metrics);
+        IReadOnlyList<NetworkRoute> ipv4Routes = NativeNetworkReader.ReadRoutes(AddressFamily.IPv4, ipv4Metrics);
+        IReadOnlyList<NetworkRoute> ipv6Routes = NativeNetworkReader.ReadRoutes(AddressFamily.IPv6, ipv6Metrics);
 
         List<NetworkRoute> defaultRoutes = new();
         // IPv4 routes are ordered by prefix length, then by address text compared ordinally, so
@@ -98,13 +98,13 @@ public sealed class WindowsNetworkSnapshotProvider : INetworkSnapshotProvider
             .ToArray() ?? Array.Empty<string>();
 
         LinkCapability capabilities = LinkCapability.None;
-        if (addresses.Any(address => address.Family == AddressFamily.InterNetwork))
+        if (addresses.Any(address => address.Family == AddressFamily.IPv4))
             capabilities |= LinkCapability.IPv4;
-        if (addresses.Any(address => address.Family == AddressFamily.InterNetworkV6))
+        if (addresses.Any(address => address.Family == AddressFamily.IPv6))
             capabilities |= LinkCapability.IPv6;
-        if (gateways.Any(gateway => gateway.Family == AddressFamily.InterNetwork))
+        if (gateways.Any(gateway => gateway.Family == AddressFamily.IPv4))
             capabilities |= LinkCapability.IPv4Gateway;
-        if (gateways.Any(gateway => gateway.Family == AddressFamily.InterNetworkV6))
+        if (gateways.Any(gateway => gateway.Family == AddressFamily.IPv6))
             capabilities |= LinkCapability.IPv6Gateway;
         if (dnsServers.Length > 0)
             capabilities |= LinkCapability.Dns;
@@ -160,8 +160,8 @@ public sealed class WindowsNetworkSnapshotProvider : INetworkSnapshotProvider
         foreach (NetworkInterface networkInterface in NetworkInterface.GetAllNetworkInterfaces())
         {
             IPInterfaceProperties? properties = TryGetProperties(networkInterface);
-            TryAddIndex(properties, networkInterface, AddressFamily.InterNetwork, result);
-            TryAddIndex(properties, networkInterface, AddressFamily.InterNetworkV6, result);
+            TryAddIndex(properties, networkInterface, AddressFamily.IPv4, result);
+            TryAddIndex(properties, networkInterface, AddressFamily.IPv6, result);
         }
 
         return result;
@@ -177,7 +177,7 @@ public sealed class WindowsNetworkSnapshotProvider : INetworkSnapshotProvider
         {
             // An index of zero means "no index for this family" and is skipped, so an interface
             // without that family's properties is never keyed under index 0.
-            int index = family == AddressFamily.InterNetwork
+            int index = family == AddressFamily.IPv4
                 ? properties?.GetIPv4Properties()?.Index ?? 0
                 : properties?.GetIPv6Properties()?.Index ?? 0;
             if (index > 0)
@@ -242,8 +242,8 @@ public sealed class WindowsNetworkSnapshotProvider : INetworkSnapshotProvider
     /// </summary>
     public static ManagedNetworkCostType MapNetworkCost(global::Windows.Networking.Connectivity.NetworkCostType cost) => cost switch
     {
-        NetworkCostType.Fixed => ManagedNetworkCostType.Fixed,
-        NetworkCostType.Variable => ManagedNetworkCostType.Variable,
+        NetworkCostType.Fixed => ManagedNetworkCostType.FixedMetered,
+        NetworkCostType.Variable => ManagedNetworkCostType.VariableMetered,
         NetworkCostType.Unrestricted => ManagedNetworkCostType.Unrestricted,
         _ => ManagedNetworkCostType.Unknown
     };

@@ -14,14 +14,14 @@ namespace MultiWan.Windows;
 
 [SupportedOSPlatform("windows10.0.17763.0")]
 /// <summary>Windows-only, IPv4, ownership-bound route mutator with fail-closed delete.</summary>
-public sealed class WindowsRouteWriter : IWindowsRouteWriter, IRouteMutationExecutor
+public sealed class WindowsRouteWriter : IRouteMutationExecutor
 {
     public Task<RouteWriteResult> CreateAsync(PlannedRoute route, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(route);
         cancellationToken.ThrowIfCancellationRequested();
         // IPv6 routes are refused with a failure result rather than an exception.
-        if (route.AddressFamily != MultiWan.Core.AddressFamily.InterNetwork)
+        if (route.AddressFamily != MultiWan.Core.AddressFamily.IPv4)
         {
             return Task.FromResult(RouteWriteResult.Failure(
                 "WindowsRouteWriter supports IPv4 mutation only."));
@@ -42,7 +42,7 @@ public sealed class WindowsRouteWriter : IWindowsRouteWriter, IRouteMutationExec
                 "Deletion requires a non-empty ownership transaction ID."));
         }
 
-        if (ownership.AddressFamily != MultiWan.Core.AddressFamily.InterNetwork)
+        if (ownership.AddressFamily != MultiWan.Core.AddressFamily.IPv4)
         {
             return Task.FromResult(RouteWriteResult.Failure(
                 "WindowsRouteWriter supports IPv4 mutation only."));

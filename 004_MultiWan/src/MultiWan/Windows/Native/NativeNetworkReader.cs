@@ -43,8 +43,8 @@ internal static partial class NativeNetworkReader
                         row.Mtu,
                         row.TransmitLinkSpeed == 0 ? null : row.TransmitLinkSpeed,
                         row.ReceiveLinkSpeed == 0 ? null : row.ReceiveLinkSpeed,
-                        ReadInterfaceMetric(row.InterfaceLuid.Value, row.InterfaceIndex, AddressFamily.Ipv4),
-                        ReadInterfaceMetric(row.InterfaceLuid.Value, row.InterfaceIndex, AddressFamily.Ipv6),
+                        ReadInterfaceMetric(row.InterfaceLuid.Value, row.InterfaceIndex, AddressFamily.IPv4),
+                        ReadInterfaceMetric(row.InterfaceLuid.Value, row.InterfaceIndex, AddressFamily.IPv6),
                         checked(new InterfaceTrafficCounters(
                             row.InOctets,
                             row.OutOctets,
@@ -178,8 +178,8 @@ internal static partial class NativeNetworkReader
 
     private static ADDRESS_FAMILY ToNativeFamily(AddressFamily family) => family switch
     {
-        AddressFamily.Ipv4 => ADDRESS_FAMILY.AF_INET,
-        AddressFamily.Ipv6 => ADDRESS_FAMILY.AF_INET6,
+        AddressFamily.IPv4 => ADDRESS_FAMILY.AF_INET,
+        AddressFamily.IPv6 => ADDRESS_FAMILY.AF_INET6,
         _ => throw new ArgumentOutOfRangeException(nameof(family))
     };
 
