@@ -129,7 +129,7 @@ public sealed class ProductRuntimeCoordinator : IDisposable
             _health = LinkHealthEvaluator.Evaluate(
                 snapshot,
                 _previousSnapshot,
-                reachabilityByInterface: null,
+                reachability: null,
                 _reachability?.Current);
             var links = _routing.GetLinks();
             var selections = new List<MultiWanLinkSelection>();
@@ -377,7 +377,7 @@ public sealed class ProductRuntimeCoordinator : IDisposable
             _health = LinkHealthEvaluator.Evaluate(
                 current,
                 _previousSnapshot,
-                reachabilityByInterface: null,
+                reachability: null,
                 _reachability?.Current);
             _previousSnapshot = current;
             _lastNetworkEvaluationUtc = DateTimeOffset.UtcNow;
@@ -499,7 +499,7 @@ public sealed class ProductRuntimeCoordinator : IDisposable
         _health = LinkHealthEvaluator.Evaluate(
             current,
             _previousSnapshot,
-            reachabilityByInterface: null,
+            reachability: null,
             _reachability?.Current);
         _previousSnapshot = current;
         _lastNetworkEvaluationUtc = DateTimeOffset.UtcNow;
@@ -613,20 +613,20 @@ public sealed class ProductRuntimeCoordinator : IDisposable
             State: _stateMachine.State.ToString(),
             ReasonCode: _reasonCode,
             Message: _message,
-            UpdatedAtUtc: DateTimeOffset.UtcNow,
+            TimestampUtc: DateTimeOffset.UtcNow,
             SelectedLinks: _selectedLinks,
             Links: [.. _health.Select(ToDto)],
-            TransactionId: routingStatus.TransactionId,
+            ActiveTransactionId: routingStatus.TransactionId,
             OwnedRouteCount: routingStatus.OwnedRouteCount,
             VerifiedRouteCount: routingStatus.VerifiedRouteCount,
-            OperationalErrorCode: _lastError is null ? null : "operationalError",
-            OperationalErrorMessage: _lastError,
+            LastErrorCode: _lastError is null ? null : "operationalError",
+            LastErrorMessage: _lastError,
             LastTransitionReason: _stateMachine.LastTransition?.Reason ?? routingStatus.Message,
-            Ipv4State: routingStatus.AddressFamily == Core.AddressFamily.Ipv4
+            Ipv4RoutingStatus: routingStatus.AddressFamily == Core.AddressFamily.IPv4
                 ? routingStatus.State.ToString()
                 : "Inactive",
-            Ipv6ProductStatus: _safety.Ipv6Status.ToString(),
-            VpnOrTunnelStatus: _safety.VpnOrTunnelBlocked ? "Blocked" : "Clear",
+            Ipv6Status: _safety.Ipv6Status.ToString(),
+            VpnTunnelSafety: _safety.VpnOrTunnelBlocked ? "Blocked" : "Clear",
             DnsStatus: _safety.DnsStatus,
             LastNetworkEvaluationUtc: _lastNetworkEvaluationUtc);
     }
@@ -672,29 +672,29 @@ public sealed class ProductRuntimeCoordinator : IDisposable
             health.HasIpv4,
             health.HasGateway,
             health.IdentityStable,
-            [.. networkLink?.Addresses.Where(address => address.Family == Core.AddressFamily.Ipv4)
+            [.. networkLink?.Addresses.Where(address => address.Family == Core.AddressFamily.IPv4)
                 .Select(address => address.ToString()) ?? []],
-            [.. networkLink?.Gateways.Where(gateway => gateway.Family == Core.AddressFamily.Ipv4)
+            [.. networkLink?.Gateways.Where(gateway => gateway.Family == Core.AddressFamily.IPv4)
                 .Select(gateway => gateway.Address) ?? []],
             health.RecentBytesReceived,
             health.RecentBytesSent,
             health.Reason,
-            IPv6Addresses: [.. networkLink?.Addresses
-                .Where(address => address.Family == Core.AddressFamily.Ipv6)
+            Ipv6Addresses: [.. networkLink?.Addresses
+                .Where(address => address.Family == Core.AddressFamily.IPv6)
                 .Select(address => address.ToString()) ?? []],
-            IPv6Gateways: [.. networkLink?.Gateways
-                .Where(gateway => gateway.Family == Core.AddressFamily.Ipv6)
+            Ipv6Gateways: [.. networkLink?.Gateways
+                .Where(gateway => gateway.Family == Core.AddressFamily.IPv6)
                 .Select(gateway => gateway.Address) ?? []],
             DnsServers: networkLink?.DnsServers ?? [],
             DnsSuffix: networkLink?.DnsSuffix ?? string.Empty,
             NetworkCost: networkLink?.NetworkCost.ToString()
                 ?? NetworkCostType.Unknown.ToString(),
             IsRoaming: networkLink?.IsRoaming ?? false,
-            ReachabilityStatus: health.Reachability.ToString(),
-            LatencyMilliseconds: health.SmoothedLatencyMilliseconds,
+            Reachability: health.Reachability.ToString(),
+            SmoothedLatencyMilliseconds: health.SmoothedLatencyMilliseconds,
             PacketLossPercent: health.PacketLossPercent,
             LastSuccessfulReachabilityUtc: health.LastSuccessfulReachabilityUtc,
-            IsSelected: _selectedLinks.Contains(health.InterfaceIdentity, StringComparer.Ordinal));
+            Selected: _selectedLinks.Contains(health.InterfaceIdentity, StringComparer.Ordinal));
     }
 
 
