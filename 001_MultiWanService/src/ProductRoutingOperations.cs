@@ -97,7 +97,9 @@ public sealed class ProductRoutingOperations : IProductRoutingOperations
                     .Select(address => new NetworkPrefix(AddressFamily.IPv4, address.Address, address.PrefixLength)).Distinct() ?? []]);
         })];
         var preflight = _safetyAnalyzer.Analyze(foreign, new RoutePlan(active.PlanId, active.CreatedUtc, "active", candidates, routes));
-        return preflight.Findings.FirstOrDefault(finding =>
-            finding.Severity == RouteConflictSeverity.Critical || finding.Code == "BroadTunnelRouteDisplaced");
+        // A link that merely changed or went away is the integrity check's concern, not a safety
+        // conflict.
+        return preflight.Findings.FirstOrDefault(finding => finding.Code == "BroadTunnelRouteDisplaced"
+            || finding.Severity == RouteConflictSeverity.Critical && finding.Code is not ("CandidateNoLongerValid" or "CandidateMismatch"));
     }
 }
