@@ -45,14 +45,12 @@ public sealed class ServiceHost : BackgroundService
         _monitor.Start();
         var changes = HandleNetworkChangesAsync(stoppingToken);
         var clients = new List<Task>();
-        while (!stoppingToken.IsCancellationRequested)
+        var pipe = CreatePipe();
+        while (true)
         {
-            var pipe = new NamedPipeServerStream(
-                _pipeName,
-                PipeDirection.InOut,
-                NamedPipeServerStream.MaxAllowedServerInstances,
-                PipeTransmissionMode.Byte,
-                PipeOptions.Asynchronous);
+            // The next instance exists before this one connects, so a client arriving meanwhile
+            // always finds the pipe listening.
+            var next = CreatePipe();
             try
             {
                 await pipe.WaitForConnectionAsync(stoppingToken).ConfigureAwait(false);
@@ -60,15 +58,24 @@ public sealed class ServiceHost : BackgroundService
             catch (OperationCanceledException)
             {
                 await pipe.DisposeAsync().ConfigureAwait(false);
+                await next.DisposeAsync().ConfigureAwait(false);
                 break;
             }
 
             clients.RemoveAll(client => client.IsCompleted);
             clients.Add(ServeClientAsync(pipe, stoppingToken));
+            pipe = next;
         }
 
         await Task.WhenAll([.. clients, changes]).ConfigureAwait(false);
     }
+
+    private NamedPipeServerStream CreatePipe() => new(
+        _pipeName,
+        PipeDirection.InOut,
+        NamedPipeServerStream.MaxAllowedServerInstances,
+        PipeTransmissionMode.Byte,
+        PipeOptions.Asynchronous);
 
     public override async Task StopAsync(CancellationToken cancellationToken)
     {
