@@ -21,6 +21,7 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using MultiWan.Stubs;
+using MultiWan.Windows.Native;
 using Windows.Win32.Foundation;
 using Windows.Win32.NetworkManagement.IpHelper;
 using Windows.Win32.Networking.WinSock;
@@ -227,7 +228,7 @@ internal static unsafe partial class PInvoke
 
         BestRoute = best.ToRow();
         string name = interfaces.First(candidate => candidate.Luid == best.InterfaceLuid).Name;
-        BestSourceAddress = CreateStandInSockaddr(SourceAddressOf(name, destination.AddressFamily));
+        BestSourceAddress = NativeNetworkReader.CreateSockaddr(SourceAddressOf(name, destination.AddressFamily));
         return WIN32_ERROR.NO_ERROR;
     }
 
@@ -358,24 +359,6 @@ internal static unsafe partial class PInvoke
         _ => null,
     };
 
-    private static SOCKADDR_INET CreateStandInSockaddr(IPAddress address)
-    {
-        SOCKADDR_INET result = default;
-        if (address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
-        {
-            result.Ipv4.sin_family = ADDRESS_FAMILY.AF_INET;
-            result.Ipv4.sin_addr.S_un.S_addr = BitConverter.ToUInt32(address.GetAddressBytes());
-        }
-        else
-        {
-            result.Ipv6.sin6_family = ADDRESS_FAMILY.AF_INET6;
-            address.GetAddressBytes().CopyTo((Span<byte>)result.Ipv6.sin6_addr.u.Byte);
-            result.Ipv6.sin6_scope_id = (uint)address.ScopeId;
-        }
-
-        return result;
-    }
-
     /// <summary>One route of the stand-in's table; also the JSON form of a created route.</summary>
     private sealed record StubRoute(
         string Destination,
@@ -423,9 +406,9 @@ internal static unsafe partial class PInvoke
             MIB_IPFORWARD_ROW2 row = default;
             row.InterfaceLuid.Value = InterfaceLuid;
             row.InterfaceIndex = InterfaceIndex;
-            row.DestinationPrefix.Prefix = CreateStandInSockaddr(IPAddress.Parse(Destination));
+            row.DestinationPrefix.Prefix = NativeNetworkReader.CreateSockaddr(IPAddress.Parse(Destination));
             row.DestinationPrefix.PrefixLength = PrefixLength;
-            row.NextHop = CreateStandInSockaddr(IPAddress.Parse(NextHop));
+            row.NextHop = NativeNetworkReader.CreateSockaddr(IPAddress.Parse(NextHop));
             row.ValidLifetime = uint.MaxValue;
             row.PreferredLifetime = uint.MaxValue;
             row.Metric = Metric;

@@ -20,7 +20,7 @@ async Task Run(PrimaryAction action, Func<CancellationToken, Task> operation)
 {
     state = state.BeginOperation(action);
     var result = await gate.RunAsync(operation, Refresh, CancellationToken.None);
-    if (result.ErrorCode == "serviceUnavailable" || state.ServiceAvailable is false)
+    if (!state.ServiceAvailable)
         state = state.AsUnavailable(result.TechnicalDetails);
     state = state.WithOperationResult(result);
     Console.WriteLine($"{action}: {(result.Succeeded ? "succeeded" : "failed")} {result.ErrorCode} {result.Message}");
