@@ -47,8 +47,15 @@ static MeasurementSession ReadSession(string directory)
 switch (args.FirstOrDefault())
 {
     case "status":
-        if (!await gate.TryRefreshAsync(Refresh, CancellationToken.None))
-            Console.WriteLine("Another operation is running.");
+        try
+        {
+            if (!await gate.TryRefreshAsync(Refresh, CancellationToken.None))
+                Console.WriteLine("Another operation is running.");
+        }
+        catch (Exception exception) when (exception is TimeoutException or IOException)
+        {
+            state = state.AsUnavailable(exception.Message);
+        }
         Print(state);
         break;
     case "enable":
