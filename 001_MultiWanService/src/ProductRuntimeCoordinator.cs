@@ -196,6 +196,13 @@ public sealed class ProductRuntimeCoordinator : IDisposable
             }
             throw;
         }
+        catch (OperationCanceledException) when (_stateMachine.State == ProductRuntimeState.Activating)
+        {
+            // A cancelled routing call may have journaled or applied part of the transaction.
+            _lastError = "Routing activation was cancelled.";
+            _stateMachine.Fire(RuntimeTrigger.RecoveryRequired, _lastError);
+            throw;
+        }
         finally
         {
             _operations.Release();

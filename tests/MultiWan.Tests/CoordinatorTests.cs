@@ -78,6 +78,19 @@ public sealed class CoordinatorTests : IDisposable
     }
 
     [Fact]
+    public async Task ActivationCancelledMidwayNeedsRecovery()
+    {
+        using var coordinator = Create(_network, _directory);
+        await coordinator.GetStatusAsync(CancellationToken.None);
+        using var cancellation = new CancellationTokenSource();
+        _network.Capturing = cancellation.Cancel;
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => coordinator.EnableAsync(Request(), cancellation.Token));
+        _network.Capturing = null;
+        Assert.Equal("RecoveryRequired", (await coordinator.GetStatusAsync(CancellationToken.None)).State);
+        Assert.True((await coordinator.RecoverAsync(new RecoverRequest(), CancellationToken.None)).Recovered);
+    }
+
+    [Fact]
     public async Task SelectedLinkLostDuringANetworkChangeRemovesTheOwnedRoutes()
     {
         using var coordinator = Create(_network, _directory);

@@ -53,7 +53,14 @@ internal sealed class TestNetwork : INetworkSnapshotProvider, IRouteMutationExec
         Links[i] = Links[i] with { OperationalStatus = "Down", Capabilities = Links[i].Capabilities & ~LinkCapability.Operational };
     }
 
-    public NetworkSnapshot Capture() => NetworkSnapshot.Create([.. Links], [.. Routes], []);
+    /// <summary>Runs at the start of every capture.</summary>
+    public Action? Capturing { get; set; }
+
+    public NetworkSnapshot Capture()
+    {
+        Capturing?.Invoke();
+        return NetworkSnapshot.Create([.. Links], [.. Routes], []);
+    }
 
     public Task<RouteWriteResult> CreateAsync(PlannedRoute route, CancellationToken cancellationToken = default)
     {
