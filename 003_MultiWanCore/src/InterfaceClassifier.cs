@@ -7,7 +7,7 @@ public static class InterfaceClassifier
         ArgumentNullException.ThrowIfNull(link);
 
         // Loopback is checked before tunnel, so a type matching both counts as loopback.
-        if (ContainsType(link.InterfaceType, "Loopback") || ContainsType(link.InterfaceType, "IANA-24"))
+        if (ContainsType(link.InterfaceType, "Loopback") || ContainsType(link.InterfaceType, "IANA-24;"))
         {
             return InterfaceClassification.Loopback;
         }

@@ -53,6 +53,17 @@ public class PlanningTests
     }
 
     [Fact]
+    public void Discover_KeepsAMobileBroadbandLink()
+    {
+        var network = TestNetwork.TwoLinks();
+        network.Links[0] = network.Links[0] with { InterfaceType = "Wwanpp (IANA-243; tunnel=TunnelTypeNone)", Classification = InterfaceClassification.Unknown };
+
+        var candidates = WanLinkDiscovery.Discover(network.Capture(), network);
+
+        Assert.Equal([WanLinkReadiness.Ready, WanLinkReadiness.Ready], candidates.Select(candidate => candidate.Readiness));
+    }
+
+    [Fact]
     public void Subtract_CutsTheRemainderIntoExactBlocks()
     {
         Assert.Equal(

@@ -38,7 +38,7 @@ public static class ReachabilityWindow
         DateTimeOffset? lastSuccess = answered.Length == 0
             ? null
             : answered.Max(sample => sample.TimestampUtc);
-        // Without any answer, fewer than 3 samples still counts as Probing rather than degraded.
+        // Without any answer, fewer than 3 samples still counts as NotChecked rather than Unreachable.
         ReachabilityState state = answered.Length > 0
             ? ReachabilityState.Reachable
             : orderedSamples.Length >= 3
