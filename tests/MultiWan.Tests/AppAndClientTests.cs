@@ -26,6 +26,9 @@ public class AppAndClientTests
         Assert.Equal((PrimaryAction.Enable, true, ""), (state.Action, state.ActionEnabled, state.EmptyStateMessage));
         Assert.All(state.Links, link => Assert.True(link.IsSelected));
         Assert.Equal("100.0 Mbps", state.Links[0].ReceiveRate);
+        // A link without a caller's choice, such as one that just appeared, keeps the preselection.
+        var chosen = AppPresentationState.From(Diagnostics("Inactive", "Ready", "Ready"), new Dictionary<string, (bool, int)> { ["link-0"] = (false, 3) });
+        Assert.Equal([false, true], chosen.Links.Select(link => link.IsSelected));
 
         var working = state.BeginOperation(PrimaryAction.Enable);
         Assert.Equal(("Activating", PrimaryAction.None, false), (working.RuntimeState, working.Action, working.ActionEnabled));
