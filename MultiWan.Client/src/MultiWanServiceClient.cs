@@ -25,22 +25,22 @@ public sealed class MultiWanServiceClient
     }
 
     public Task<RuntimeStatusDto> GetStatusAsync(CancellationToken token = default) =>
-        SendAsync<object, RuntimeStatusDto>("getStatus", new { }, _readTimeout, token);
+        SendAsync<object, RuntimeStatusDto>(ServiceOperations.GetStatus, new { }, _readTimeout, token);
 
     public Task<IReadOnlyList<LinkDto>> GetLinksAsync(CancellationToken token = default) =>
-        SendAsync<object, IReadOnlyList<LinkDto>>("getLinks", new { }, _readTimeout, token);
+        SendAsync<object, IReadOnlyList<LinkDto>>(ServiceOperations.GetLinks, new { }, _readTimeout, token);
 
     public Task<EnableResponse> EnableAsync(EnableRequest request, CancellationToken token = default) =>
-        SendAsync<EnableRequest, EnableResponse>("enable", request, _mutationTimeout, token);
+        SendAsync<EnableRequest, EnableResponse>(ServiceOperations.Enable, request, _mutationTimeout, token);
 
     public Task<DisableResponse> DisableAsync(DisableRequest request, CancellationToken token = default) =>
-        SendAsync<DisableRequest, DisableResponse>("disable", request, _mutationTimeout, token);
+        SendAsync<DisableRequest, DisableResponse>(ServiceOperations.Disable, request, _mutationTimeout, token);
 
     public Task<RecoverResponse> RecoverAsync(RecoverRequest request, CancellationToken token = default) =>
-        SendAsync<RecoverRequest, RecoverResponse>("recover", request, _mutationTimeout, token);
+        SendAsync<RecoverRequest, RecoverResponse>(ServiceOperations.Recover, request, _mutationTimeout, token);
 
     public Task<DiagnosticsDto> GetDiagnosticsAsync(CancellationToken token = default) =>
-        SendAsync<object, DiagnosticsDto>("getDiagnostics", new { }, _readTimeout, token);
+        SendAsync<object, DiagnosticsDto>(ServiceOperations.GetDiagnostics, new { }, _readTimeout, token);
 
     private async Task<TResult> SendAsync<TRequest, TResult>(
         string operation,
@@ -69,7 +69,7 @@ public sealed class MultiWanServiceClient
             Guid requestId = Guid.NewGuid();
             await NamedPipeProtocol.WriteAsync(
                 pipe,
-                new ServiceRequest(2, requestId, operation, ContractJson.ToElement(payload)),
+                new ServiceRequest(ContractVersion.Current, requestId, operation, ContractJson.ToElement(payload)),
                 timeout.Token).ConfigureAwait(false);
             ServiceResponse response = await NamedPipeProtocol.ReadAsync<ServiceResponse>(pipe, timeout.Token).ConfigureAwait(false);
             // A mismatched ID is treated as corrupt data rather than returned to the caller.
