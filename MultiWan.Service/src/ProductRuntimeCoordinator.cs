@@ -116,7 +116,7 @@ public sealed class ProductRuntimeCoordinator : IDisposable
             _safety = NetworkSafetyEvaluator.Evaluate(
                 snapshot,
                 request.Links.Select(link => link.InterfaceIdentity).ToArray());
-            // A blocked result is expected to carry at least one Safety-severity finding; First
+            // A blocked result is expected to carry at least one Critical-severity finding; First
             // throws if it does not.
             if (_safety.IsBlocked)
             {
@@ -216,7 +216,7 @@ public sealed class ProductRuntimeCoordinator : IDisposable
         {
             await EnsureSynchronizedLockedAsync(cancellationToken).ConfigureAwait(false);
             // Disable is also attempted from other states, such as after recovery left routes
-            // behind; only Active or Degraded have a DisableRequested transition to fire.
+            // behind; only Active or Degraded have a Deactivate transition to fire.
             if (_stateMachine.State is ProductRuntimeState.Active or ProductRuntimeState.Degraded)
             {
                 _stateMachine.Fire(RuntimeTrigger.Deactivate, request.Reason);
@@ -233,7 +233,7 @@ public sealed class ProductRuntimeCoordinator : IDisposable
                 return new DisableResponse(false, await BuildStatusLockedAsync(cancellationToken).ConfigureAwait(false));
             }
 
-            // Only fires the success transition if this call entered Disabling; disabling from
+            // Only fires the success transition if this call entered Deactivating; disabling from
             // Inactive just reports success.
             if (_stateMachine.State == ProductRuntimeState.Deactivating)
             {
@@ -258,7 +258,7 @@ public sealed class ProductRuntimeCoordinator : IDisposable
         try
         {
             await EnsureSynchronizedLockedAsync(cancellationToken).ConfigureAwait(false);
-            // Forces RecoveryRequired first, because RecoveryStarted is fired next in every case
+            // Forces RecoveryRequired first, because Recover is fired next in every case
             // and expects that state as its source.
             if (_stateMachine.State != ProductRuntimeState.RecoveryRequired)
             {
@@ -343,7 +343,7 @@ public sealed class ProductRuntimeCoordinator : IDisposable
             var results = await _routing.RecoverAsync(cancellationToken).ConfigureAwait(false);
             if (results.All(result => result.Succeeded))
             {
-                // RecoveryStarted and RecoverySucceeded are fired only after recovery has already
+                // Recover and RecoverySucceeded are fired only after recovery has already
                 // succeeded, so a failure here leaves the state at RecoveryRequired.
                 _stateMachine.Fire(
                     RuntimeTrigger.Recover,
@@ -406,7 +406,7 @@ public sealed class ProductRuntimeCoordinator : IDisposable
                     // then generic integrity failure.
                     _reasonCode = conflict?.Code ?? safetyFinding?.Code ?? "activeIntegrityFailed";
                     _message = conflict?.Message ?? safetyFinding?.Message ?? integrity.Message;
-                    // Degraded is passed through on the way to Disabling, because DisableRequested
+                    // Degraded is passed through on the way to Deactivating, because Deactivate
                     // is only fired from Active or Degraded.
                     if (_stateMachine.State == ProductRuntimeState.Active)
                     {
@@ -432,7 +432,7 @@ public sealed class ProductRuntimeCoordinator : IDisposable
                 var selectedHealth = _health.Where(health => _selectedLinks.Contains(
                     health.InterfaceIdentity,
                     StringComparer.Ordinal)).ToArray();
-                // A selected link that is absent or excluded by policy leaves routes pointing at a
+                // A selected link that is unavailable leaves routes pointing at a
                 // missing link, so the owned routes are rolled back and normal Windows routing
                 // takes over.
                 if (selectedHealth.Any(health =>
