@@ -72,7 +72,7 @@ public static class MeasurementJson
         }
 
         // The embedded snapshot has its own version, checked separately from the capture's.
-        if (capture.NetworkSnapshot.SchemaVersion != 1)
+        if (capture.NetworkSnapshot.SchemaVersion != NetworkSnapshot.CurrentSchemaVersion)
         {
             throw new InvalidDataException(
                 $"Unsupported network snapshot schema version {capture.NetworkSnapshot.SchemaVersion}.");
@@ -81,7 +81,7 @@ public static class MeasurementJson
 
     public static void Validate(MeasurementSession session)
     {
-        if (session.SchemaVersion != 1)
+        if (session.SchemaVersion != MeasurementSession.CurrentSchemaVersion)
         {
             throw new InvalidDataException(
                 $"Unsupported experiment manifest schema version {session.SchemaVersion}.");

@@ -60,7 +60,7 @@ public sealed class RouteTransactionManager : IRouteTransactionManager
         var transactionId = Guid.NewGuid();
         var createdUtc = _timeProvider.GetUtcNow();
         var transaction = new RouteTransaction(
-            2,
+            RouteTransaction.CurrentSchemaVersion,
             transactionId,
             plan.PlanId,
             createdUtc,
@@ -68,7 +68,7 @@ public sealed class RouteTransactionManager : IRouteTransactionManager
             [.. preflight.RoutesToAdd.Select(route => route with { TransactionId = transactionId })],
             []);
 
-        // Preparing is journaled before Applying, so a crash at any point leaves a record with a
+        // Prepared is journaled before Applying, so a crash at any point leaves a record with a
         // non-terminal state that RecoverAsync will pick up.
         await _journal.SaveAsync(transaction, cancellationToken).ConfigureAwait(false);
         transaction = transaction with { State = RouteTransactionState.Applying };

@@ -13,7 +13,7 @@ internal static class RouteTransactionValidator
     {
         // Only schema version 2 is accepted; an empty transaction or plan ID, a null route list or
         // an undefined state makes the whole journal unusable.
-        if (transaction.SchemaVersion != 2 || transaction.TransactionId == System.Guid.Empty ||
+        if (transaction.SchemaVersion != RouteTransaction.CurrentSchemaVersion || transaction.TransactionId == System.Guid.Empty ||
             transaction.PlanId == System.Guid.Empty || transaction.PlannedRoutes == null ||
             transaction.SuccessfullyCreatedRoutes == null || !System.Enum.IsDefined(transaction.State))
             throw new InvalidDataException("Route transaction journal has an unsupported schema or missing/invalid required fields.");
