@@ -15,21 +15,21 @@ public static class LegacyRoutePlanAnalyzer
         // ToDictionary would throw on the duplicate key.
         var names = snapshot.Interfaces.GroupBy(link => link.InterfaceIndex).ToDictionary(group => group.Key, group => group.First().FriendlyName);
         // Only IPv4 routes are scanned, so IPv6 splits never appear in the result.
-        var three = snapshot.Routes.IPv4.Where(route => RouteClassifier.Classify(route) is RouteClassification.LooksLikeLegacySlicingRoute).ToArray();
-        var one = snapshot.Routes.IPv4.Where(route => RouteClassifier.Classify(route) is RouteClassification.LegacyOneSlice).ToArray();
+        var threeBitRoutes = snapshot.Routes.IPv4.Where(route => RouteClassifier.Classify(route) is RouteClassification.LooksLikeLegacySlicingRoute).ToArray();
+        var oneBitRoutes = snapshot.Routes.IPv4.Where(route => RouteClassifier.Classify(route) is RouteClassification.LegacyOneSlice).ToArray();
         // Distinct so that a prefix seen twice still counts once when the missing /3 prefixes are
         // worked out.
-        var threeBitPrefixes = three.Select(route => route.DestinationPrefix.ToString()).Distinct(StringComparer.Ordinal).ToArray();
+        var threeBitPrefixes = threeBitRoutes.Select(route => route.DestinationPrefix.ToString()).Distinct(StringComparer.Ordinal).ToArray();
         // Expected prefixes that have no route at all, sorted ordinally for stable output. An
         // empty table yields all eight.
         var missingPrefixes = RouteClassifier.ExpectedLegacyThreeBitPrefixes.Except(threeBitPrefixes, StringComparer.Ordinal).OrderBy(prefix => prefix, StringComparer.Ordinal).ToArray();
         // A conflict is a prefix that occurs more than once within the /3 set or within the /1
         // set. The two sets never share a prefix, so a clash across them cannot occur.
-        var conflictingPrefixes = three.GroupBy(route => route.DestinationPrefix.ToString(), StringComparer.Ordinal).Where(group => group.Count() > 1).Select(group => group.Key)
-            .Concat(one.GroupBy(route => route.DestinationPrefix.ToString(), StringComparer.Ordinal).Where(group => group.Count() > 1).Select(group => group.Key)).Distinct(StringComparer.Ordinal)
+        var conflictingPrefixes = threeBitRoutes.GroupBy(route => route.DestinationPrefix.ToString(), StringComparer.Ordinal).Where(group => group.Count() > 1).Select(group => group.Key)
+            .Concat(oneBitRoutes.GroupBy(route => route.DestinationPrefix.ToString(), StringComparer.Ordinal).Where(group => group.Count() > 1).Select(group => group.Key)).Distinct(StringComparer.Ordinal)
             .OrderBy(prefix => prefix, StringComparer.Ordinal).ToArray();
         // Every route is kept, duplicates included, in table order.
-        return new([.. three.Select(route => ToObservation(route, names))], [.. one.Select(route => ToObservation(route, names))], missingPrefixes, conflictingPrefixes);
+        return new([.. threeBitRoutes.Select(route => ToObservation(route, names))], [.. oneBitRoutes.Select(route => ToObservation(route, names))], missingPrefixes, conflictingPrefixes);
     }
 
     /// <summary>

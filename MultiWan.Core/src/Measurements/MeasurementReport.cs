@@ -13,7 +13,7 @@ namespace MultiWan.Core.Measurements;
 /// <param name="RouteObservations">Per-capture routing-table attribution evidence relevant to the
 /// legacy libcurl interface-slicing bug. Observational only — no pass/fail.</param>
 /// <param name="AddressFamilies">Per-capture address-family observation (future dual-stack gate).
-/// Placeholder metric — no pass/fail in v1.0.</param>
+/// Placeholder metric — no pass/fail.</param>
 public sealed record MeasurementReport(
     IReadOnlyList<MeasurementIntervalReport> Intervals,
     IReadOnlyList<CaptureRouteObservation> RouteObservations,

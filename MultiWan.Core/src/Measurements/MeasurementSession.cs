@@ -53,7 +53,7 @@ public sealed record MeasurementCaptureReference(
 /// <summary>
 /// Address-family observation for a campaign interval — a future gate on whether
 /// an application supports dual-stack egress across separate upstreams. Kept as a
-/// placeholder metric; it gates nothing in v1.0.
+/// placeholder metric; it gates nothing.
 /// </summary>
 public sealed record AddressFamilyObservation(
     string CaptureLabel,

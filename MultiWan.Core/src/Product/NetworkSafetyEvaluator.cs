@@ -44,7 +44,7 @@ public static class NetworkSafetyEvaluator
 
         // Any IPv6 address on any interface counts, tunnel or not; this only chooses between the
         // informational finding and no finding.
-        var tunnelIpv6 = snapshot.Interfaces.Any(link => link.Addresses.Any(address => address.Family == AddressFamily.IPv6));
+        var anyIpv6Address = snapshot.Interfaces.Any(link => link.Addresses.Any(address => address.Family == AddressFamily.IPv6));
         var ipv6DefaultRoutes = snapshot.Routes.IPv6.Where(route => route.DestinationPrefix.PrefixLength == 0).ToArray();
         var ipv6TunnelDefaultRoute = ipv6DefaultRoutes.Any(route => snapshot.Interfaces.Any(link =>
             link.InterfaceIndex == route.InterfaceIndex
@@ -59,7 +59,7 @@ public static class NetworkSafetyEvaluator
                 "An IPv6 default route uses a tunnel or virtual interface; IPv4-only Multi-WAN could bypass VPN routing semantics.",
                 null));
         }
-        else if (tunnelIpv6 || ipv6DefaultRoutes.Length > 0)
+        else if (anyIpv6Address || ipv6DefaultRoutes.Length > 0)
         {
             findings.Add(new NetworkSafetyFinding(
                 "Ipv6SafetyOnly",
@@ -113,14 +113,14 @@ public static class NetworkSafetyEvaluator
 
         var status = ipv6TunnelDefaultRoute
             ? Ipv6ProductStatus.Blocked
-            : tunnelIpv6 || ipv6DefaultRoutes.Length > 0
+            : anyIpv6Address || ipv6DefaultRoutes.Length > 0
                 ? Ipv6ProductStatus.SafetyOnly
                 : Ipv6ProductStatus.NotApplicable;
         // The flag is also set by the IPv4 def1 conflict, not only by the IPv6 tunnel route.
-        var ipv6Default = ipv6TunnelDefaultRoute || ipv4Def1TunnelConflict;
+        var vpnOrTunnelBlocked = ipv6TunnelDefaultRoute || ipv4Def1TunnelConflict;
         return new NetworkSafetyResult(
             status,
-            ipv6Default,
+            vpnOrTunnelBlocked,
             dnsConfigurations.Length > 1 ? "Windows-managed; selected link configurations differ" : "Windows-managed",
             findings);
     }
