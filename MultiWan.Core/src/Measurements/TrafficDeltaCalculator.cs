@@ -49,18 +49,16 @@ public static class TrafficDeltaCalculator
             static link => link.Identity,
             StringComparer.Ordinal);
 
-        var result = new List<InterfaceTrafficDelta>();
         // Only interfaces present in both snapshots get a delta; added or removed interfaces are
         // left out here. Ordering by the after-capture name ignoring case, then by identity, gives
         // a stable order.
-        result.AddRange(beforeLinks.Keys
+        return [.. beforeLinks.Keys
             .Intersect(afterLinks.Keys, StringComparer.Ordinal)
             .Select(identity => CreateDelta(identity, beforeLinks[identity], afterLinks[identity]))
             .Where(static delta => delta is not null)
             .Cast<InterfaceTrafficDelta>()
             .OrderBy(static delta => delta.AfterFriendlyName, StringComparer.OrdinalIgnoreCase)
-            .ThenBy(static delta => delta.InterfaceIdentity, StringComparer.Ordinal));
-        return result;
+            .ThenBy(static delta => delta.InterfaceIdentity, StringComparer.Ordinal)];
     }
 
     private static InterfaceTrafficDelta? CreateDelta(string identity, NetworkLink before, NetworkLink after)

@@ -1,6 +1,5 @@
 using MultiWan.Core.Abstractions;
 using MultiWan.Core.Measurements;
-using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Threading;
 
@@ -58,16 +57,14 @@ public sealed class MultiWanPrototypeController
                 ?? throw new InvalidOperationException($"Selected link '{selection.Link.Identity}' is absent from the current network snapshot."),
                 selection.Weight)).ToArray();
 
-        var candidates = new List<WanLinkCandidate>();
-        candidates.AddRange(current.Select(selection => WanLinkDiscovery.Evaluate(selection.Link, _bestRouteResolver)));
-        IReadOnlyList<WanLinkCandidate> discovered = candidates.AsReadOnly();
+        IReadOnlyList<WanLinkCandidate> discovered = [.. current.Select(selection => WanLinkDiscovery.Evaluate(selection.Link, _bestRouteResolver))];
 
         // Planning and preflight are timed separately with one stopwatch, restarted between them,
         // so each duration covers only its own step.
         var clock = Stopwatch.StartNew();
         RoutePlanningResult planning = _planner.Plan(
             snapshot,
-            current.Select(selection => new RoutePlanningCandidate(selection.Link, selection.Weight)).ToList().AsReadOnly(),
+            [.. current.Select(selection => new RoutePlanningCandidate(selection.Link, selection.Weight))],
             options);
         clock.Stop();
         TimeSpan planningDuration = clock.Elapsed;
@@ -208,11 +205,10 @@ public sealed class MultiWanPrototypeController
         // by zero.
         double seconds = previous is null ? 0 : Math.Max((current.TimestampUtc - previous.TimestampUtc).TotalSeconds, 0.001);
 
-        var statuses = new List<MultiWanLinkRuntimeStatus>();
         // One status per distinct interface in the plan, in first-seen order. A planned interface
         // missing from the snapshot is still listed, as unavailable, not operational, with index
         // 0.
-        statuses.AddRange(transaction.PlannedRoutes.Select(route => route.InterfaceIdentity)
+        return [.. transaction.PlannedRoutes.Select(route => route.InterfaceIdentity)
             .Distinct(StringComparer.Ordinal)
             .Select(identity =>
         {
@@ -220,9 +216,7 @@ public sealed class MultiWanPrototypeController
             deltas.TryGetValue(identity, out InterfaceTrafficDelta? delta);
             return new MultiWanLinkRuntimeStatus(identity, link?.FriendlyName ?? "Unavailable interface", link?.InterfaceIndex ?? 0,
                 link?.Capabilities.HasFlag(LinkCapability.Operational) == true, Rate(delta?.BytesReceived.Value, seconds), Rate(delta?.BytesSent.Value, seconds));
-        }));
-
-        return new ReadOnlyCollection<MultiWanLinkRuntimeStatus>(statuses);
+        })];
     }
 
     /// <summary>

@@ -17,12 +17,10 @@ namespace MultiWan.Core.Routing
             IBestRouteResolver? bestRouteResolver = null)
         {
             ArgumentNullException.ThrowIfNull(snapshot);
-            var result = new List<WanLinkCandidate>();
-            result.AddRange(snapshot.Interfaces
+            return [.. snapshot.Interfaces
                 .Where(link => EffectiveClassification(link) == InterfaceClassification.PhysicalCandidate)
                 .OrderBy(link => link.InterfaceIndex)
-                .Select(link => Evaluate(link, bestRouteResolver)));
-            return result.AsReadOnly();
+                .Select(link => Evaluate(link, bestRouteResolver))];
         }
 
         public static WanLinkCandidate Evaluate(
