@@ -19,7 +19,6 @@ public sealed class WindowsConnectionSnapshotProvider : IConnectionSnapshotProvi
     {
         try
         {
-            var complete = true;
             // Only established connections count; listening and closing states are dropped. Each
             // observation keeps addresses only, so ports are not recorded.
             var connections = IPGlobalProperties.GetIPGlobalProperties()
@@ -30,7 +29,7 @@ public sealed class WindowsConnectionSnapshotProvider : IConnectionSnapshotProvi
                     connection.RemoteEndPoint.Address.ToString()));
             // The query is deferred, so the table is read here inside the try; moving the
             // materialization out would let read failures escape the catch.
-            return new ConnectionSnapshot(complete, [.. connections]);
+            return new ConnectionSnapshot(true, [.. connections]);
         }
         catch (Exception exception) when (
             exception is NetworkInformationException or SocketException

@@ -3,7 +3,6 @@ using MultiWan.Core.Abstractions;
 using MultiWan.Windows.Native;
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
@@ -17,19 +16,19 @@ using ManagedNetworkCostType = MultiWan.Core.NetworkCostType;
 
 namespace MultiWan.Windows;
 
-[SupportedOSPlatform("windows10.0.17763.0")]
 /// <summary>Read-only Windows inventory provider with zero route or adapter mutation.</summary>
+[SupportedOSPlatform("windows10.0.17763.0")]
 public sealed class WindowsNetworkSnapshotProvider : INetworkSnapshotProvider
 {
     public NetworkSnapshot Capture()
     {
-        IReadOnlyList<NativeInterfaceInfo> native = NativeNetworkReader.ReadInterfaces();
+        IReadOnlyList<NativeInterfaceInfo> nativeInterfaces = NativeNetworkReader.ReadInterfaces();
         Dictionary<uint, NetworkInterface> managedInterfaces = GetManagedInterfaces();
         IReadOnlyDictionary<Guid, (ManagedNetworkCostType Cost, bool Roaming)> costs = GetNetworkCosts();
         // Links are sorted by interface index so that snapshots can be compared between captures.
         // A missing managed interface yields null, and a missing cost entry yields the default
         // tuple.
-        NetworkLink[] links = native
+        NetworkLink[] links = nativeInterfaces
             .Select(native => CreateLink(
                 native,
                 managedInterfaces.GetValueOrDefault(native.InterfaceIndex),
@@ -47,30 +46,28 @@ public sealed class WindowsNetworkSnapshotProvider : INetworkSnapshotProvider
         IReadOnlyList<NetworkRoute> ipv4Routes = NativeNetworkReader.ReadRoutes(AddressFamily.IPv4, ipv4Metrics);
         IReadOnlyList<NetworkRoute> ipv6Routes = NativeNetworkReader.ReadRoutes(AddressFamily.IPv6, ipv6Metrics);
 
-        List<NetworkRoute> defaultRoutes = new();
         // IPv4 routes are ordered by prefix length, then by address text compared ordinally, so
         // the same routing table gives the same order on every capture.
-        defaultRoutes.AddRange(ipv4Routes
+        NetworkRoute[] orderedIpv4Routes = ipv4Routes
             .OrderBy(route => route.DestinationPrefix.PrefixLength)
-            .ThenBy(route => route.DestinationPrefix.Address, StringComparer.Ordinal));
-        ReadOnlyCollection<NetworkRoute> defaults = new(defaultRoutes);
+            .ThenBy(route => route.DestinationPrefix.Address, StringComparer.Ordinal)
+            .ToArray();
 
-        List<NetworkRoute> specificRoutes = new();
         // IPv6 routes get the same ordering as IPv4 and fill the snapshot's second route list.
-        specificRoutes.AddRange(ipv6Routes
+        NetworkRoute[] orderedIpv6Routes = ipv6Routes
             .OrderBy(route => route.DestinationPrefix.PrefixLength)
-            .ThenBy(route => route.DestinationPrefix.Address, StringComparer.Ordinal));
-        ReadOnlyCollection<NetworkRoute> specifics = new(specificRoutes);
+            .ThenBy(route => route.DestinationPrefix.Address, StringComparer.Ordinal)
+            .ToArray();
 
-        return NetworkSnapshot.Create(links, defaults, specifics);
+        return NetworkSnapshot.Create(links, orderedIpv4Routes, orderedIpv6Routes);
     }
 
     private static NetworkLink CreateLink(
         NativeInterfaceInfo native,
-        NetworkInterface? @managed,
+        NetworkInterface? managed,
         (ManagedNetworkCostType Cost, bool Roaming) cost)
     {
-        IPInterfaceProperties? properties = TryGetProperties(@managed);
+        IPInterfaceProperties? properties = TryGetProperties(managed);
 
         // With no managed properties, the address, gateway and DNS lists are empty rather than
         // null. Ordering by family, then ordinal text, keeps output deterministic.
@@ -108,26 +105,26 @@ public sealed class WindowsNetworkSnapshotProvider : INetworkSnapshotProvider
             capabilities |= LinkCapability.IPv6Gateway;
         if (dnsServers.Length > 0)
             capabilities |= LinkCapability.Dns;
-        // Every link gets exactly one of PhysicalAdapter or VirtualOrTunneledAdapter.
+        // Every link gets exactly one of HardwareInterface or VirtualOrTunnel.
         if (native.HardwareInterface)
             capabilities |= LinkCapability.HardwareInterface;
         else
             capabilities |= LinkCapability.VirtualOrTunnel;
         // The status must match the exact native enum name. Any other text, including a different
-        // case, leaves OperationalStatusUp unset.
+        // case, leaves Operational unset.
         if (string.Equals(native.OperationalStatus, "IfOperStatusUp", StringComparison.Ordinal))
             capabilities |= LinkCapability.Operational;
 
-        string technology = @managed is null
+        string technology = managed is null
             ? $"IANA-{native.Type}; tunnel={native.TunnelType}"
-            : $"{@managed.NetworkInterfaceType} (IANA-{native.Type}; tunnel={native.TunnelType})";
+            : $"{managed.NetworkInterfaceType} (IANA-{native.Type}; tunnel={native.TunnelType})";
 
         var link = new NetworkLink(
             native.InterfaceGuid,
             native.Luid,
             native.InterfaceIndex,
-            string.IsNullOrWhiteSpace(native.Alias) ? @managed?.Name ?? string.Empty : native.Alias,
-            string.IsNullOrWhiteSpace(native.Description) ? @managed?.Description ?? string.Empty : native.Description,
+            string.IsNullOrWhiteSpace(native.Alias) ? managed?.Name ?? string.Empty : native.Alias,
+            string.IsNullOrWhiteSpace(native.Description) ? managed?.Description ?? string.Empty : native.Description,
             technology,
             native.OperationalStatus,
             native.HardwareInterface,

@@ -8,12 +8,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using WindowsIpHelper = global::Windows.Win32.NetworkManagement.IpHelper;
 using WindowsPInvoke = global::Windows.Win32.PInvoke;
-using WindowsWin32 = global::Windows.Win32.Foundation;
+using WindowsFoundation = global::Windows.Win32.Foundation;
 
 namespace MultiWan.Windows;
 
-[SupportedOSPlatform("windows10.0.17763.0")]
 /// <summary>Windows-only, IPv4, ownership-bound route mutator with fail-closed delete.</summary>
+[SupportedOSPlatform("windows10.0.17763.0")]
 public sealed class WindowsRouteWriter : IRouteMutationExecutor
 {
     public Task<RouteWriteResult> CreateAsync(PlannedRoute route, CancellationToken cancellationToken = default)
@@ -76,13 +76,13 @@ public sealed class WindowsRouteWriter : IRouteMutationExecutor
         row.NextHop = NativeNetworkReader.CreateSockaddr(IPAddress.Parse(route.NextHop.Address));
         row.Metric = route.RouteMetric;
 
-        WindowsWin32.WIN32_ERROR result;
+        WindowsFoundation.WIN32_ERROR result;
         unsafe
         {
             result = WindowsPInvoke.CreateIpForwardEntry2(&row);
         }
 
-        return result == WindowsWin32.WIN32_ERROR.NO_ERROR
+        return result == WindowsFoundation.WIN32_ERROR.NO_ERROR
             ? RouteWriteResult.Success
             : NativeFailure("CreateIpForwardEntry2", result);
     }
@@ -101,7 +101,7 @@ public sealed class WindowsRouteWriter : IRouteMutationExecutor
         lookupRow.DestinationPrefix.PrefixLength = ownership.DestinationPrefix.PrefixLength;
         lookupRow.NextHop = NativeNetworkReader.CreateSockaddr(IPAddress.Parse(ownership.NextHop.Address));
 
-        WindowsWin32.WIN32_ERROR lookup;
+        WindowsFoundation.WIN32_ERROR lookup;
         unsafe
         {
             // The lookup matches on interface, destination and next hop. It fails when the route
@@ -109,7 +109,7 @@ public sealed class WindowsRouteWriter : IRouteMutationExecutor
             lookup = WindowsPInvoke.GetIpForwardEntry2(&lookupRow);
         }
 
-        if (lookup != WindowsWin32.WIN32_ERROR.NO_ERROR)
+        if (lookup != WindowsFoundation.WIN32_ERROR.NO_ERROR)
             return NativeFailure("GetIpForwardEntry2", lookup);
 
         // The route must still carry the recorded metric, and the recorded protocol and origin
@@ -125,7 +125,7 @@ public sealed class WindowsRouteWriter : IRouteMutationExecutor
                 "Route attributes changed during delete revalidation; deletion was refused.");
         }
 
-        WindowsWin32.WIN32_ERROR result;
+        WindowsFoundation.WIN32_ERROR result;
         unsafe
         {
             // The row passed here is the one the system returned from the lookup, not one rebuilt
@@ -133,12 +133,12 @@ public sealed class WindowsRouteWriter : IRouteMutationExecutor
             result = WindowsPInvoke.DeleteIpForwardEntry2(&lookupRow);
         }
 
-        return result == WindowsWin32.WIN32_ERROR.NO_ERROR
+        return result == WindowsFoundation.WIN32_ERROR.NO_ERROR
             ? RouteWriteResult.Success
             : NativeFailure("DeleteIpForwardEntry2", result);
     }
 
-    private static RouteWriteResult NativeFailure(string operation, WindowsWin32.WIN32_ERROR error)
+    private static RouteWriteResult NativeFailure(string operation, WindowsFoundation.WIN32_ERROR error)
     {
         // The WIN32_ERROR value is reinterpreted as a signed int for Win32Exception's message
         // lookup. The message reports the unsigned code.
