@@ -142,7 +142,7 @@ public sealed class WindowsRouteWriter : IRouteMutationExecutor
     {
         // The WIN32_ERROR value is reinterpreted as a signed int for Win32Exception's message
         // lookup. The message reports the unsigned code.
-        var win32 = new Win32Exception(checked((int)(uint)error));
+        var win32 = new Win32Exception(checked((int)error));
         return RouteWriteResult.Failure($"{operation} failed with Win32 error {(uint)error}: {win32.Message}");
     }
 }
