@@ -56,7 +56,7 @@ public sealed record AppPresentationState(bool ServiceAvailable,string RuntimeSt
    // to the selected count.
    return new LinkPresentation(link.InterfaceIdentity,link.FriendlyName,link.Health,link.Ipv4Addresses.Count==0?"No IPv4 address":string.Join(", ",link.Ipv4Addresses),link.Gateways.Count==0?"—":string.Join(", ",link.Gateways),Rate(link.RecentBytesReceived),Rate(link.RecentBytesSent),link.Reason,eligible,selected&&eligible,weight,
      link.Ipv6Addresses is {Count:>0}?string.Join(", ",link.Ipv6Addresses):"—",link.DnsServers is {Count:>0}?string.Join(", ",link.DnsServers):"—",
-     link.IsRoaming?link.NetworkCost+" / roaming":link.NetworkCost,link.Reachability,link.SmoothedLatencyMilliseconds is {} l?$"{l:0} ms":"—",link.PacketLossPercent is {} p?$"{p:0.#}%":"—",link.LastSuccessfulReachabilityUtc?.ToString("u", System.Globalization.CultureInfo.InvariantCulture) ?? "—");}).ToList();
+     link.IsRoaming?link.NetworkCost+" / roaming":link.NetworkCost,link.Reachability,link.SmoothedLatencyMilliseconds is {} latency?$"{latency:0} ms":"—",link.PacketLossPercent is {} loss?$"{loss:0.#}%":"—",link.LastSuccessfulReachabilityUtc?.ToString("u", System.Globalization.CultureInfo.InvariantCulture) ?? "—");}).ToList();
   int usable=links.Count(link=>link.IsUsable), selected=links.Count(link=>link.IsSelected);
   // Unrecognised states map to no action, which also disables the button and labels it WORKING….
   var action=status.State switch{"Inactive"=>PrimaryAction.Enable,"Active" or "Degraded"=>PrimaryAction.Disable,"RecoveryRequired"=>PrimaryAction.Recover,_=>PrimaryAction.None};
